@@ -185,7 +185,7 @@ public class NgenInstaller1 : System.Configuration.Install.Installer
         {
             var createOutputlogTxtFile = true;
 
-            if (!createOutputlogTxtFile)
+            if (createOutputlogTxtFile)
             {
                 StreamWriter StreamWriter_TraceFile;
 
