@@ -91,6 +91,7 @@ public class NgenInstaller1 : System.Configuration.Install.Installer
                 var output = proc.StandardOutput.ReadToEnd();
                 Setup_TraceExceptions(output);
                 proc.WaitForExit();    
+                proc.Dispose();
             }
             catch (System.Exception ex)
             {
@@ -124,6 +125,7 @@ public class NgenInstaller1 : System.Configuration.Install.Installer
                 var output = proc.StandardOutput.ReadToEnd();
                 Setup_TraceExceptions( output );
                 proc.WaitForExit();    
+                proc.Dispose();
             }
             catch (System.Exception ex)
             {
@@ -160,6 +162,7 @@ public class NgenInstaller1 : System.Configuration.Install.Installer
                 var output = proc.StandardOutput.ReadToEnd();
                 Setup_TraceExceptions("Rollback" + output);
                 proc.WaitForExit();    
+                proc.Dispose();
 
             }
             catch (System.Exception ex)
