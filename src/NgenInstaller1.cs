@@ -203,8 +203,8 @@ public class NgenInstaller1 : System.Configuration.Install.Installer
 
                 // The log is written next to the installer assembly, not next to the target
                 // executable.
-                var assemblyfolder = Assembly.GetExecutingAssembly().Location;
-                var path = Path.GetDirectoryName(assemblyfolder);
+                var assemblyLocation = Assembly.GetExecutingAssembly().Location;
+                var path = Path.GetDirectoryName(assemblyLocation);
                 var FullFilePath = Path.Combine(path, FileNameWithNoPath_TraceFile);
 
                 lock (Setup_lockOnObject_TraceExceptions)
